@@ -84,13 +84,9 @@ namespace KNmIcoxyBD
             {
                 InicializaServer();
 
-                // A timeout does not prove the first call failed on the server, so this retry can
-                // send the same delta a second time.
-                object ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (ret == null)
-                    return DBNull.Value;
-                else
-                    return ret;
+                // A timeout does not prove the first call failed on the server, so the delta is
+                // not sent a second time.
+                throw new COMException(te.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -563,9 +559,8 @@ namespace KNmIcoxyBD
             }
             catch (CommunicationException e)//servidor cayd
             {
-                // EjecutarSQL retries after both a communication failure and a timeout, just as
-                // AS_ApplyUpdates does. The statement may therefore run twice if the first call
-                // reached the server.
+                // EjecutarSQL retries after a communication failure, just as AS_ApplyUpdates does.
+                // After a timeout it reconnects but does not run the statement again.
                 InicializaServer();
 
                 // The input is cast again because the oArray from the try block is not in scope
@@ -580,11 +575,7 @@ namespace KNmIcoxyBD
             {
                 InicializaServer();
 
-                object[] oArray = (object[])pDataIN;
-                object[] Valor;
-                int pRespuesta = com.EjecutarSQL(oArray, out Valor, out pStError);
-                pDataOUT = Valor;
-                return pRespuesta;
+                throw new COMException(te.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {
@@ -613,8 +604,9 @@ namespace KNmIcoxyBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // The previous channel is replaced without being closed. Dispose only ever closes the
-            // current one.
+            // The previous channel is aborted before it is replaced.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IKNmIcoxyWCF>(valueA, valueB).Channel;
         }
 
@@ -638,7 +630,19 @@ namespace KNmIcoxyBD
                 }
                 else
                 {
-                    channel.Close();
+                    // Close can fail when the server does not answer, so the channel is then aborted.
+                    try
+                    {
+                        channel.Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                        channel.Abort();
+                    }
+                    catch (TimeoutException)
+                    {
+                        channel.Abort();
+                    }
                 }
             }
         }

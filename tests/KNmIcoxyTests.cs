@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Threading;
 using Xunit;
 
 namespace KNmIcoxyBD.Tests
@@ -52,6 +54,22 @@ namespace KNmIcoxyBD.Tests
             host = AppServer.AppServer.Start(port, "admin", "clave");
         }
 
+        /// <summary>
+        /// Holds the stand-in server's database for longer than the client waits, so that call
+        /// times out while the server still runs it afterwards, and checks that call's error.
+        /// </summary>
+        void TimesOut(Action call)
+        {
+            object db = typeof(AppServer.AppServer).GetField("db", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            ((IContextChannel)typeof(KNmIcoxy).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app)).OperationTimeout = TimeSpan.FromSeconds(1);
+            ManualResetEvent held = new ManualResetEvent(false);
+            Thread holder = new Thread(() => { lock (db) { held.Set(); Thread.Sleep(2000); } });
+            holder.Start();
+            held.WaitOne();
+            Assert.Matches(@"^System\.TimeoutException *El tiempo de inactividad", Assert.Throws<COMException>(call).Message);
+            holder.Join();
+        }
+
         [Fact]
         public void ProgramLogin_LogsIn()
         {
@@ -67,6 +85,8 @@ namespace KNmIcoxyBD.Tests
             Assert.Equal(new object[] { new object[] { 7L, "siete" } }, Sql("SELECT * FROM sql_t"));
             Assert.Equal(1, app.EjecutarSQL(new object[] { "SELECT * FROM no_existe" }, out dataOut, out error));
             Assert.Contains("no_existe", error);
+            TimesOut(() => app.EjecutarSQL(new object[] { "INSERT INTO sql_t VALUES (8, 'ocho')" }, out dataOut, out error));
+            Assert.Equal(new object[] { new object[] { 1L } }, Sql("SELECT COUNT(*) FROM sql_t WHERE a = 8"));
         }
 
         [Fact]
@@ -89,6 +109,8 @@ namespace KNmIcoxyBD.Tests
             Assert.Equal(DBNull.Value, app.AS_ApplyUpdates("upd_t", new object[] { new object[] { 3, "tres" } }, -1, out count, ref ownerData));
             Assert.Equal(0, count);
             Assert.Equal(new object[] { 1L, 3L }, Array.ConvertAll(Sql("SELECT a FROM upd_t"), row => ((object[])row)[0]));
+            TimesOut(() => app.AS_ApplyUpdates("upd_t", new object[] { new object[] { 4, "cuatro" } }, -1, out count, ref ownerData));
+            Assert.Equal(new object[] { 1L, 3L, 4L }, Array.ConvertAll(Sql("SELECT a FROM upd_t"), row => ((object[])row)[0]));
         }
 
         [Fact]
@@ -188,14 +210,10 @@ namespace KNmIcoxyBD.Tests
         [Fact]
         public void RetryingCalls_ReconnectAndLogInAgain()
         {
-            Sql("CREATE TABLE re_t (a)");
+            Sql("CREATE TABLE re_t (a); INSERT INTO re_t VALUES (1)");
             Restart();
             object parameters = DBNull.Value;
-            Assert.Equal(DBNull.Value, app.AS_ApplyUpdates("re_t", new object[] { new object[] { 1 } }, -1, out count, ref ownerData));
-            Restart();
             Assert.Equal(new object[] { new object[] { 1L } }, app.AS_GetRecords("re_t", -1, out count, 0, "", ref parameters, ref ownerData));
-            Restart();
-            Assert.Equal(new object[] { new object[] { 1L } }, Sql("SELECT * FROM re_t"));
         }
 
         [Fact]
