@@ -112,7 +112,7 @@ namespace KNmIcoxyBD
             // Only a real object[] is passed through as it is. Any other single value, such as a
             // string, is wrapped as the only element. For example, 5 is sent as new object[] { 5
             // }.
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
 
                 oArray = (object[])Params;
@@ -270,7 +270,7 @@ namespace KNmIcoxyBD
 
             try
             {
-                return com.AS_RowRequest(ProviderName, (object)Row, RequestType, ref OwnerData);
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException ex)
             {
@@ -416,8 +416,7 @@ namespace KNmIcoxyBD
         {
             try
             {
-                DateTime dFecha = com.BuscarFechaServidor();
-                return dFecha;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException ex)
             {
@@ -497,8 +496,7 @@ namespace KNmIcoxyBD
             try
             {
                 object[] oArray = (object[])pDataIN;
-                int pRespuesta = com.GenerarRMT(oArray);
-                return pRespuesta;
+                return com.GenerarRMT(oArray);
             }
             catch (FaultException ex)
             {
@@ -624,7 +622,7 @@ namespace KNmIcoxyBD
                 IClientChannel channel = (IClientChannel)com;
                 // Calling Close on a faulted channel throws, so a faulted channel is aborted
                 // instead.
-                if (channel.State == System.ServiceModel.CommunicationState.Faulted)
+                if (channel.State == CommunicationState.Faulted)
                 {
                     channel.Abort();
                 }
