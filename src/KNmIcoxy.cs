@@ -66,7 +66,7 @@ namespace KNmIcoxyBD
                 throw new COMException(ex.Message);
             }
 
-            catch (CommunicationException e)//servidor cayd
+            catch (CommunicationException)//servidor cayd
             {
                 //Comunicacion no se reconoce, reintentando...
                 InicializaServer();
@@ -135,7 +135,7 @@ namespace KNmIcoxyBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException e)//servidor cayd
+            catch (CommunicationException)//servidor cayd
             {
                 //Comunicacion no se reconoce, reintentando...
                InicializaServer();
@@ -144,7 +144,7 @@ namespace KNmIcoxyBD
                 Params = "";
                 return ret;
             }
-            catch (TimeoutException te)
+            catch (TimeoutException)
             {
                 InicializaServer();
              
@@ -189,7 +189,7 @@ namespace KNmIcoxyBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException e)//servidor cayd
+            catch (CommunicationException)//servidor cayd
             {
                 //Comunicacion no se reconoce, reintentando...
                 InicializaServer();
@@ -217,7 +217,7 @@ namespace KNmIcoxyBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException e)//servidor cayd
+            catch (CommunicationException)//servidor cayd
             {
                 //Comunicacion no se reconoce, reintentando...
                 InicializaServer();
@@ -246,7 +246,7 @@ namespace KNmIcoxyBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException e)//servidor cayd
+            catch (CommunicationException)//servidor cayd
             {
                 //Comunicacion no se reconoce, reintentando...
                 InicializaServer();
@@ -276,7 +276,7 @@ namespace KNmIcoxyBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException e)//servidor cayd
+            catch (CommunicationException)//servidor cayd
             {
                 //Comunicacion no se reconoce, reintentando...
                 InicializaServer();
@@ -555,7 +555,7 @@ namespace KNmIcoxyBD
             {
                 throw new COMException(ex.Message);
             }
-            catch (CommunicationException e)//servidor cayd
+            catch (CommunicationException)//servidor cayd
             {
                 // EjecutarSQL retries after a communication failure, just as AS_ApplyUpdates does.
                 // After a timeout it reconnects but does not run the statement again.
